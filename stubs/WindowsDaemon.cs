@@ -1,0 +1,53 @@
+// Stand-in for the Windows container engine, containerd and buildkitd programs, hosts that do not
+// exist here: each keeps whether it runs; the engine's writes the daemon JSON to its config.
+using System.IO;
+
+namespace Docker.Core.WindowsDaemon
+{
+    public class WindowsDockerDaemon : IWindowsDockerDaemon
+    {
+        public bool IsRunning { get; private set; }
+
+        public void Start(string daemonJSON, int port, string overrideProxyExclude, string profilePath)
+        {
+            var config = Directory.CreateDirectory(Path.Combine(Paths.DefaultWindowsDaemonDataRoot, "config"));
+            File.WriteAllText(Path.Combine(config.FullName, "daemon.json"), daemonJSON);
+            IsRunning = true;
+        }
+
+        public void Stop()
+        {
+            IsRunning = false;
+        }
+    }
+
+    public class WindowsContainerd : IWindowsContainerd
+    {
+        public bool IsRunning { get; private set; }
+
+        public void Start()
+        {
+            IsRunning = true;
+        }
+
+        public void Stop()
+        {
+            IsRunning = false;
+        }
+    }
+
+    public class WindowsBuildkitd : IWindowsBuildkitd
+    {
+        public bool IsRunning { get; private set; }
+
+        public void Start()
+        {
+            IsRunning = true;
+        }
+
+        public void Stop()
+        {
+            IsRunning = false;
+        }
+    }
+}
