@@ -1,5 +1,5 @@
 // Stand-in for the Windows container engine, containerd and buildkitd programs, hosts that do not
-// exist here: each keeps whether it runs; the engine's writes the daemon JSON to its config.
+// exist here: each keeps whether it runs; the engine's keeps its port and writes the daemon JSON to its config.
 using System.IO;
 
 namespace Docker.Core.WindowsDaemon
@@ -7,9 +7,11 @@ namespace Docker.Core.WindowsDaemon
     public class WindowsDockerDaemon : IWindowsDockerDaemon
     {
         public bool IsRunning { get; private set; }
+        public int Port { get; private set; }
 
         public void Start(string daemonJSON, int port, string overrideProxyExclude, string profilePath)
         {
+            Port = port;
             var config = Directory.CreateDirectory(Path.Combine(Paths.DefaultWindowsDaemonDataRoot, "config"));
             File.WriteAllText(Path.Combine(config.FullName, "daemon.json"), daemonJSON);
             IsRunning = true;
