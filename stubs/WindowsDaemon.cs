@@ -1,12 +1,27 @@
 // Stand-in for the Windows container engine, containerd and buildkitd programs, hosts that do not
-// exist here: each keeps whether it runs; the engine's keeps its port and writes the daemon JSON to its config.
+// exist here: each keeps whether it runs; the engine's keeps its port and writes the daemon JSON to
+// its config.
 using System.IO;
 
 namespace Docker.Core.WindowsDaemon
 {
-    public class WindowsDockerDaemon : IWindowsDockerDaemon
+    public class EngineProgram
     {
         public bool IsRunning { get; private set; }
+
+        public void Start()
+        {
+            IsRunning = true;
+        }
+
+        public void Stop()
+        {
+            IsRunning = false;
+        }
+    }
+
+    public class WindowsDockerDaemon : EngineProgram, IWindowsDockerDaemon
+    {
         public int Port { get; private set; }
 
         public void Start(string daemonJSON, int port, string overrideProxyExclude, string profilePath)
@@ -14,42 +29,15 @@ namespace Docker.Core.WindowsDaemon
             Port = port;
             var config = Directory.CreateDirectory(Path.Combine(Paths.DefaultWindowsDaemonDataRoot, "config"));
             File.WriteAllText(Path.Combine(config.FullName, "daemon.json"), daemonJSON);
-            IsRunning = true;
-        }
-
-        public void Stop()
-        {
-            IsRunning = false;
+            Start();
         }
     }
 
-    public class WindowsContainerd : IWindowsContainerd
+    public class WindowsContainerd : EngineProgram, IWindowsContainerd
     {
-        public bool IsRunning { get; private set; }
-
-        public void Start()
-        {
-            IsRunning = true;
-        }
-
-        public void Stop()
-        {
-            IsRunning = false;
-        }
     }
 
-    public class WindowsBuildkitd : IWindowsBuildkitd
+    public class WindowsBuildkitd : EngineProgram, IWindowsBuildkitd
     {
-        public bool IsRunning { get; private set; }
-
-        public void Start()
-        {
-            IsRunning = true;
-        }
-
-        public void Stop()
-        {
-            IsRunning = false;
-        }
     }
 }

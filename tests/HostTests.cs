@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
+using Docker.Core;
 using Docker.Service.CloudSettings;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -40,10 +41,18 @@ namespace Docker.Service.Tests
         }
 
         [Fact]
+        public void CmdAnswersTheRunAndKillsItPastTheTimeout()
+        {
+            var run = new Cmd().Run("sh", "-c \"echo out; exit 3\"", 5000);
+            Assert.Equal((3, "out"), (run.ExitCode, run.Output.Trim()));
+            Assert.Throws<TimeoutException>(() => new Cmd().Run("sleep", "10", 100));
+        }
+
+        [Fact]
         public void RefreshHostsReplacesItsOwnBlock()
         {
             var current = Directory.GetCurrentDirectory();
-            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            var folder = ServiceApi.CreateTempFolder();
             try
             {
                 Directory.SetCurrentDirectory(folder);

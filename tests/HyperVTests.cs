@@ -12,7 +12,7 @@ namespace Docker.Service.Tests
     public class HyperVTests : IDisposable
     {
         private readonly ServiceApi _api = new ServiceApi();
-        private readonly string _dataFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        private readonly string _dataFolder = ServiceApi.CreateTempFolder();
         private readonly HyperV _hyperV;
 
         public HyperVTests()
@@ -104,12 +104,15 @@ namespace Docker.Service.Tests
         }
 
         [Fact]
-        public void MoveDataFolderRefusesAFolderWithoutDisk()
+        public void MoveDataFolderRefusesAFolderWithoutDiskOrARelativePath()
         {
             var newDir = Directory.CreateDirectory(Path.Combine(_dataFolder, "new")).FullName;
             var response = _api.Post("hyperv/move-data-folder", new { oldDir = _dataFolder, newDir });
             Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
             Assert.Contains("Source vhdx not found", response.Content.ReadAsStringAsync().Result);
+
+            response = _api.Post("hyperv/move-data-folder", new { oldDir = "relative", newDir });
+            Assert.Contains("UnauthorizedAccessException", response.Content.ReadAsStringAsync().Result);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net.Http;
 using System.Reflection;
 using System.Security.Principal;
@@ -31,6 +32,11 @@ namespace Docker.Service.Tests
             var getConfiguration = typeof(Server).GetMethod("GetConfiguration", BindingFlags.NonPublic | BindingFlags.Static);
             var configuration = (HttpConfiguration)getConfiguration.Invoke(null, new object[] { new ServiceActivator(Injector) });
             Client = new HttpClient(new Transport(new HttpServer(configuration))) { BaseAddress = new Uri("http://localhost/") };
+        }
+
+        public static string CreateTempFolder()
+        {
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
         }
 
         public HttpResponseMessage Get(string path)

@@ -46,7 +46,7 @@ namespace Docker.Service.Tests
         [Fact]
         public void StartModeConfiguresTheServiceWithSc()
         {
-            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            var folder = ServiceApi.CreateTempFolder();
             var path = Environment.GetEnvironmentVariable("PATH");
             try
             {

@@ -13,7 +13,7 @@ namespace Docker.Service.Tests
     public class WindowsContainersTests : IDisposable
     {
         private readonly ServiceApi _api = new ServiceApi();
-        private readonly string _temp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        private readonly string _temp = ServiceApi.CreateTempFolder();
         private readonly string _profile = UserProfile.GetProfilePath(WindowsIdentity.GetCurrent());
         private readonly string _certs;
         private readonly string _appData;
