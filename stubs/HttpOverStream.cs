@@ -10,7 +10,6 @@ using System.Security.Principal;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using HttpOverStream;
 using Microsoft.Owin;
 using Owin;
 

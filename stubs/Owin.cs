@@ -1,6 +1,5 @@
 // Stand-in for the Owin, Microsoft.Owin and Microsoft.AspNet.WebApi.Owin packages, which no
 // registry serves here: the members this service and its transport use.
-using System;
 using System.Net.Http;
 using System.Security.Principal;
 using System.Threading;
