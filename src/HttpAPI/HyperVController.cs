@@ -113,6 +113,7 @@ public class HyperVController : ApiController
             var line = pProperties.StandardOutput.ReadLine();
             proccesResult += line + "\n";
         }
+        pProperties.Dispose();
         _logger.Info("bootloader: " + proccesResult);
         return proccesResult;
     }

@@ -40,7 +40,7 @@ namespace Docker.Service.HttpAPI
 
             string httpProxyArg = "";
             // A null proxy is not equal to an empty string, so it still adds the flag;
-            // QuoteArgument then returns null and the flag value stays empty.
+            // QuoteArgument then returns an empty quoted value.
             if (request.HTTPProxy != "")
             {
                 httpProxyArg = "--http-proxy=" + QuoteArgument(request.HTTPProxy);
@@ -53,11 +53,11 @@ namespace Docker.Service.HttpAPI
 
         private static string QuoteArgument(string value)
         {
-            // Null or empty values pass through unquoted, so an empty argument disappears from the
-            // command line.
+            // Null or empty values become an empty quoted argument, so the following ones keep
+            // their positions on the command line.
             if (string.IsNullOrEmpty(value))
             {
-                return value;
+                return "\"\"";
             }
 
             var builder = new StringBuilder("\"");

@@ -41,7 +41,7 @@ namespace Docker.Service.HttpAPI
                 var serviceName = _appMode.IsDev() ? "com.docker.service-dev" : "com.docker.service";
                 // The exit code of sc.exe is not awaited or checked, so Ok only means the process
                 // was launched.
-                Process.Start("sc.exe", "config " + serviceName + " start=" + startModeSC);
+                Process.Start("sc.exe", "config " + serviceName + " start=" + startModeSC)?.Dispose();
             }
             catch (Exception e)
             {
