@@ -99,23 +99,23 @@ public class HyperVController : ApiController
     public string GetBootloader()
     {
         // Collect Bootloader Info 
-        var pProperties = new Process();
+        var bcdeditProcess = new Process();
         // Full system path so a bcdedit.exe elsewhere on the search path is not picked up.
-        pProperties.StartInfo = new ProcessStartInfo { FileName = @"C:\Windows\System32\bcdedit.exe", Arguments = "/enum {current}", UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };
-        pProperties.Start();
+        bcdeditProcess.StartInfo = new ProcessStartInfo { FileName = @"C:\Windows\System32\bcdedit.exe", Arguments = "/enum {current}", UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };
+        bcdeditProcess.Start();
 
         // Parse Output
-        var proccesResult = "";
+        var processResult = "";
         // Output is read to the end of the stream, so the call blocks until bcdedit closes its
         // output.
-        while (!pProperties.StandardOutput.EndOfStream)
+        while (!bcdeditProcess.StandardOutput.EndOfStream)
         {
-            var line = pProperties.StandardOutput.ReadLine();
-            proccesResult += line + "\n";
+            var line = bcdeditProcess.StandardOutput.ReadLine();
+            processResult += line + "\n";
         }
-        pProperties.Dispose();
-        _logger.Info("bootloader: " + proccesResult);
-        return proccesResult;
+        bcdeditProcess.Dispose();
+        _logger.Info("bootloader: " + processResult);
+        return processResult;
     }
 
     [Route("destroy"), HttpPost]
@@ -159,7 +159,7 @@ public class HyperVController : ApiController
 
         // Both folders must share an owner, so a disk cannot be moved into a folder owned by
         // someone else.
-        CheckDirectiryOwners(request.OldDir, request.NewDir);
+        CheckDirectoryOwners(request.OldDir, request.NewDir);
         CheckVHDACLs(oldDisk);
         CheckVHDDisk(oldDisk);
 
@@ -182,10 +182,11 @@ public class HyperVController : ApiController
     /// Any failure to read VHD settings is reported as a missing disk, which hides the underlying
     /// cause.
     /// </summary>
-    private void CheckVHDDisk(string oldDisk) {
+    private void CheckVHDDisk(string diskPath)
+    {
         try
         {
-            var _ = _hyperVInfrastructure.GetVhdSettingData(oldDisk);
+            _hyperVInfrastructure.GetVhdSettingData(diskPath);
         }
         catch
         {
@@ -214,16 +215,16 @@ public class HyperVController : ApiController
         }
     }
 
-    public void CheckDirectiryOwners(string src, string dest)
+    public void CheckDirectoryOwners(string src, string dest)
     {
         DirectorySecurity srcSecurity = new DirectoryInfo(src).GetAccessControl();
         DirectorySecurity destSecurity = new DirectoryInfo(dest).GetAccessControl();
 
-        IdentityReference owner1 = srcSecurity.GetOwner(typeof(SecurityIdentifier));
-        IdentityReference owner2 = destSecurity.GetOwner(typeof(SecurityIdentifier));
+        IdentityReference srcOwner = srcSecurity.GetOwner(typeof(SecurityIdentifier));
+        IdentityReference destOwner = destSecurity.GetOwner(typeof(SecurityIdentifier));
 
         // A null owner on either side counts as a mismatch.
-        if (owner1 != null && owner2 != null && owner1.Equals(owner2))
+        if (srcOwner != null && destOwner != null && srcOwner.Equals(destOwner))
         {
             return;
         }
