@@ -101,7 +101,7 @@ namespace Docker.Service.HttpAPI
                     }
                 }
                 // WriteCert overwrites existing certificates in the target folder.
-                _certd.Copy(userCertsDirectory,                                     Paths.WindowsDaemonCertsFolder,             "",                                      WriteCert);
+                _certd.Copy(userCertsDirectory, Paths.WindowsDaemonCertsFolder, "", WriteCert);
 
                 // A daemon left over from an earlier run is killed first so the new start does not
                 // clash with it.
@@ -131,13 +131,11 @@ namespace Docker.Service.HttpAPI
             // We want to parse the JSON to read the data-root and exec-root
             try
             {
-                JObject res = null;
-                
                 // Null or invalid JSON ends up in the catch and yields null, so no custom path is
                 // fixed.
-                res = JsonConvert.DeserializeObject<JObject>(daemonJSON);
+                var options = JsonConvert.DeserializeObject<JObject>(daemonJSON);
 
-                if (res.TryGetValue(key, out JToken pathJToken))
+                if (options.TryGetValue(key, out JToken pathJToken))
                 {
                     string path = pathJToken.ToString();
                     _logger.Info($"{key} key found in options, applying permissions rules on {path}");
