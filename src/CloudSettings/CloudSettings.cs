@@ -7,7 +7,7 @@ using Docker.Core.Logging;
 
 namespace Docker.Service.CloudSettings
 {
-    [ImplementedBy(typeof(Service.CloudSettings.CloudSettings))]
+    [ImplementedBy(typeof(CloudSettings))]
     public interface ICloudSettings
     {
         void Save(bool stage);

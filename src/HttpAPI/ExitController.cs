@@ -21,7 +21,7 @@ namespace Docker.Service.HttpAPI
             // would end the service before the reply is sent.
             Task.Run(() =>
             {
-                Task.Delay(5000).Wait(); // Server enough time to reply to the backend.
+                Task.Delay(5000).Wait(); // Give the server enough time to reply to the backend.
                 // Must match the installed service name, otherwise the ServiceController targets a
                 // service that does not exist.
                 var serviceName = _appMode.IsDev() ? "com.docker.service-dev" : "com.docker.service";

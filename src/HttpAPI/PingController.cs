@@ -7,7 +7,7 @@ namespace Docker.Service.HttpAPI
     {
         public class PingResponse
         {
-            public long ServerTime; // time in nonoseconds since Unix epoch
+            public long ServerTime; // time in nanoseconds since Unix epoch
         }
 
         [HttpGet]

@@ -20,7 +20,7 @@ namespace Docker.Service.HttpAPI
         /// </summary>
         /// <param name="request">Data for downloading</param>
         [Route("download"), HttpPost]
-        public int Check([FromBody] RegistryAccessDownloadRequest request)
+        public int Download([FromBody] RegistryAccessDownloadRequest request)
         {
             // Check that DockerAdmin path is valid
             string executablePath = Paths.DockerAdminExe;

@@ -37,7 +37,7 @@ namespace Docker.Service.HttpAPI
             PipeAccessRule currentUserAccessRule = new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow);
             pipeSecurity.AddAccessRule(currentUserAccessRule);
 
-            var startupAction = new Action<Owin.IAppBuilder>(appBuilder => { appBuilder.UseWebApi(GetConfiguration(serviceActivator)); });
+            var startupAction = new Action<IAppBuilder>(appBuilder => { appBuilder.UseWebApi(GetConfiguration(serviceActivator)); });
             // The listener serves HTTP over the named pipe instead of a TCP port.
             var listener = new NamedPipeListener(pipeName, null, pipeSecurity);
 
